@@ -297,7 +297,7 @@ internal static class DocumentReportFactory
         // drops the "Tax added" row. The default sale therefore gets 63mm, which still fits the
         // Change row placed at 52mm.
         ReportSummaryBand summary = new() { Name = "Summary", Height = ((sale ? 70 : 42) - (saleBarcodeLayout ? 7 : 0)) * Mm, CanGrow = true };
-        report.ReportSummary = summary;
+        page.ReportSummary = summary;
         Text(summary, "NotesHeading", "NOTES", 0, 5, 90, 6, 9, true);
         TextObject note = Text(summary, "Note", "[" + document + ".note]", 0, 12, 95, 25, 9);
         note.CanGrow = true;
