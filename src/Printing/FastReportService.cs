@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using NorraDex.Client.Sidecar.Core;
 using FastReport;
 using FastReport.Data;
+using FastReport.Utils;
 
 namespace NorraDex.Client.Sidecar.Printing;
 

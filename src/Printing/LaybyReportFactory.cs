@@ -874,7 +874,7 @@ internal static class LaybyReportFactory
     /// Heights are given in millimetres. CanBreak is false, so a row that does not fit moves whole
     /// to the next page instead of splitting.
     /// </summary>
-    private static DataBand Band(
+    internal static DataBand Band(
         Report report,
         ReportPage page,
         string name,
@@ -916,7 +916,7 @@ internal static class LaybyReportFactory
     /// Position, width and height are in millimetres and font size is in points. Text can grow
     /// downward when it wraps.
     /// </summary>
-    private static TextObject Text(
+    internal static TextObject Text(
         BandBase band,
         string name,
         string value,
@@ -945,7 +945,7 @@ internal static class LaybyReportFactory
     /// Fixed two decimals, a "." separator and no grouping on any culture: 1234.5 prints as
     /// "1234.50".
     /// </summary>
-    private static void Number(TextObject value) =>
+    internal static void Number(TextObject value) =>
         value.Format = new NumberFormat
         {
             DecimalDigits = 2,
@@ -956,7 +956,7 @@ internal static class LaybyReportFactory
     /// <summary>
     /// An empty 0.5 mm text whose top border draws a horizontal line.
     /// </summary>
-    private static void Rule(
+    internal static void Rule(
         BandBase band,
         string name,
         float x,
@@ -1021,7 +1021,7 @@ internal static class LaybyReportFactory
     /// A column is either a plain name, which becomes a string column, or a (name, Type) tuple. Any
     /// other argument fails the string cast.
     /// </summary>
-    private static DataTable Table(
+    internal static DataTable Table(
         DataSet data,
         string name,
         params object[] columns)
@@ -1045,6 +1045,6 @@ internal static class LaybyReportFactory
     /// Report units per millimetre; every millimetre figure above is multiplied by this.
     /// </summary>
     private static readonly float Mm = FastReport.Utils.Units.Millimeters;
-    private static readonly Drawing.Color RuleColor =
+    internal static readonly Drawing.Color RuleColor =
         Drawing.Color.FromArgb(205, 209, 213);
 }

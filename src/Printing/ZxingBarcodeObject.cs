@@ -181,6 +181,32 @@ public sealed class ZxingBarcodeObject : ReportComponentBase
         if (IsDesigning) DrawMarkers(e);
     }
 
+    public override void Draw(FRPaintEventArgs e)
+    {
+        base.Draw(e);
+        var value = prepared ? PreparedText : Text;
+        if (!string.IsNullOrEmpty(value))
+        {
+            var dpi = prepared ? resolution : ZxingBarcodeRuntime.GetResolution(Report);
+            using var bitmap = Render(value, dpi);
+            var graphics = e.Graphics;
+            var state = graphics.Save();
+            // Nearest-neighbour keeps every module a whole run of dots instead of blurring its edges.
+            graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
+            graphics.PixelOffsetMode = PixelOffsetMode.Half;
+            var x = AbsLeft * e.ScaleX;
+            var y = AbsTop * e.ScaleY;
+            if (ZxingBarcodeRuntime.TidiesNativePage(Report))
+            {
+                x = (float)Math.Round(x);
+                y = (float)Math.Round(y);
+            }
+            graphics.DrawImage(bitmap, x, y, bitmap.Width * 96f / dpi.X * e.ScaleX, bitmap.Height * 96f / dpi.Y * e.ScaleY);
+            graphics.Restore(state);
+        }
+        DrawDesign(e);
+    }
+
     internal BarcodeLayout Layout(string value, ZxingBarcodeRuntime.Resolution dpi)
     {
         // These guards catch a value that serialization or future code has left outside its enum.

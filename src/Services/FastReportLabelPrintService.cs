@@ -63,7 +63,7 @@ internal sealed class FastReportLabelPrintService
             // leave the RPC caller waiting forever.
             try
             {
-                int pages = FastReportService.PrintLabelToPrinter(req.FrxPath, req.PrinterName, req.Items, req.PriceBookIds);
+                int pages = FastReportService.PrintLabelToPrinter(req.FrxPath, req.PrinterName, req.Items, req.PriceBookIds ?? []);
                 tcs.SetResult(new LabelPrintResult(
                     Ok: true,
                     PrinterName: req.PrinterName,

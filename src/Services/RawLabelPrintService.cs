@@ -35,7 +35,7 @@ internal sealed class RawLabelPrintService
         {
             // Checked inside the try so a missing printer reports -32061 with zero counts.
             if (string.IsNullOrWhiteSpace(req.PrinterName)) throw new ArgumentException("printerName is required.");
-            foreach (RawLabelCompiler.Job job in RawLabelCompiler.CompileBatch(req.DocumentJson, req.Items, req.PriceBookIds))
+            foreach (RawLabelCompiler.Job job in RawLabelCompiler.CompileBatch(req.DocumentJson, req.Items, req.PriceBookIds ?? []))
             {
                 // True only while send is in progress. If the error reports true, the failing job
                 // may have partly reached the printer, and it is not included in the counts.
