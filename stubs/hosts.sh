@@ -1,0 +1,38 @@
+#!/usr/bin/env bash
+# Installs what the sidecar needs from Debian's packages and starts the hosts and device
+# stand-ins its jobs talk to (see README, "Stand-ins"): CUPS with two capture queues
+# (LabelPrinter, the default, and OfficePrinter), serial ports /dev/ttyUSB2 and /dev/ttyUSB10 as
+# socat pty pairs whose far ends are /tmp/ttyUSB<n>.peer, and an Xvfb display :99.
+# Safe to run again: what already runs is left as it is. Needs root.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+
+packages="mono-complete cups socat xvfb xdotool gcc"
+if ! dpkg -s $packages >/dev/null 2>&1; then
+    apt-get update
+    apt-get install -y --no-install-recommends $packages
+fi
+
+install -m 0700 "$here/cups/capture" /usr/lib/cups/backend/capture
+mkdir -p /var/tmp/norradex-capture
+pgrep -x cupsd >/dev/null || cupsd
+for _ in $(seq 100); do lpstat -r >/dev/null 2>&1 && break; sleep 0.1; done
+for queue in LabelPrinter OfficePrinter; do
+    lpstat -p "$queue" >/dev/null 2>&1 || lpadmin -p "$queue" -E -v "capture:/$queue" -m raw 2>/dev/null
+done
+lpadmin -d LabelPrinter
+
+for port in ttyUSB2 ttyUSB10; do
+    if [ ! -e "/dev/$port" ]; then
+        rm -f "/dev/$port" "/tmp/$port.peer"
+        setsid socat pty,raw,echo=0,link="/dev/$port" pty,raw,echo=0,link="/tmp/$port.peer" >/dev/null 2>&1 < /dev/null &
+    fi
+done
+
+pgrep -x Xvfb >/dev/null || { setsid Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 < /dev/null & }
+for _ in $(seq 100); do
+    [ -e /dev/ttyUSB2 ] && [ -e /dev/ttyUSB10 ] && [ -e /tmp/.X11-unix/X99 ] && exit 0
+    sleep 0.1
+done
+echo "hosts.sh: the serial ports or the display did not come up" >&2
+exit 1
