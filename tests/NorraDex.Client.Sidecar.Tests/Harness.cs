@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -19,7 +20,7 @@ public sealed class Sidecar : IDisposable
     public static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
 
     private readonly Process process;
-    private readonly JsonRpc rpc;
+    private readonly ClientRpc rpc;
 
     public Sidecar()
     {
@@ -43,7 +44,7 @@ public sealed class Sidecar : IDisposable
                 DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
             }
         };
-        rpc = new JsonRpc(new HeaderDelimitedMessageHandler(process.StandardInput.BaseStream, process.StandardOutput.BaseStream, formatter));
+        rpc = new ClientRpc(new HeaderDelimitedMessageHandler(process.StandardInput.BaseStream, process.StandardOutput.BaseStream, formatter));
         rpc.AddLocalRpcTarget(new NotificationSink(Notifications));
         rpc.StartListening();
     }
@@ -62,10 +63,12 @@ public sealed class Sidecar : IDisposable
     public async Task<RemoteInvocationException> Error(string method, params object[] request) =>
         await Assert.ThrowsAsync<RemoteInvocationException>(() => Call(method, request));
 
+    /// <summary>An error's data as it came over the wire.</summary>
+    public static JsonElement Data(RemoteInvocationException error) => (JsonElement)error.DeserializedErrorData!;
+
     public void Dispose()
     {
         rpc.Dispose();
-        process.StandardInput.Close();
         if (!process.WaitForExit(10000)) process.Kill();
         process.Dispose();
     }
@@ -75,6 +78,12 @@ public sealed class Sidecar : IDisposable
         var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (!File.Exists(Path.Combine(directory.FullName, "stubs", "sidecar.sh"))) directory = directory.Parent!;
         return directory.FullName;
+    }
+
+    /// <summary>Reads error data as the JSON it is, not as exception details.</summary>
+    private sealed class ClientRpc(IJsonRpcMessageHandler handler) : JsonRpc(handler)
+    {
+        protected override Type GetErrorDetailsDataType(JsonRpcError error) => typeof(JsonElement);
     }
 
     private sealed class NotificationSink(BlockingCollection<(string, JsonElement)> notifications)
