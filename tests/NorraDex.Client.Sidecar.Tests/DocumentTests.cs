@@ -1,0 +1,119 @@
+using System.Data;
+using FastReport;
+using FastReport.Data;
+using NorraDex.Client.Sidecar.Printing;
+
+namespace NorraDex.Client.Sidecar.Tests;
+
+/// <summary>Default document templates and their output to PDF and to a capture printer.</summary>
+public sealed class DocumentTests : IDisposable
+{
+    private readonly Sidecar sidecar = new();
+    private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norradex-documents-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose()
+    {
+        sidecar.Dispose();
+        Directory.Delete(folder, true);
+    }
+
+    /// <summary>A request's data: each table's rows as column-value maps.</summary>
+    private static Dictionary<string, object?[]> RequestData(DataSet data) =>
+        data.Tables.Cast<DataTable>().ToDictionary(table => table.TableName, table => table.Rows.Cast<DataRow>()
+            .Select(row => (object?)table.Columns.Cast<DataColumn>().ToDictionary(column => column.ColumnName, column => row.IsNull(column) ? null : row[column]))
+            .ToArray());
+
+    private async Task<string> DefaultTemplate(string type)
+    {
+        var result = await sidecar.Call("fastreport.document.default-template", new { type });
+        var path = Path.Combine(folder, type + ".frx");
+        File.WriteAllBytes(path, Convert.FromBase64String(result.GetProperty("frxBase64").GetString()!));
+        return path;
+    }
+
+    [Theory]
+    [InlineData("SALE", "SaleLineItem")]
+    [InlineData("QUOTE", "QuoteLineItem")]
+    [InlineData("LAYBY", "LaybyLineItem")]
+    [InlineData("STOCK_ISSUE", "StockIssueLineItem")]
+    public async Task Default_template_loads_back_with_its_bands_and_data_sources(string type, string items)
+    {
+        using var report = new Report();
+        report.Load(await DefaultTemplate(type));
+        var page = Assert.IsType<ReportPage>(Assert.Single(report.Pages));
+        Assert.NotNull(page.ReportTitle);
+        Assert.NotNull(page.ReportSummary);
+        Assert.NotNull(page.PageFooter);
+        var itemRows = Assert.IsType<DataBand>(report.FindObject("ItemRows"));
+        Assert.Same(report.GetDataSource(items), itemRows.DataSource);
+        Assert.NotEmpty(itemRows.DataSource.Columns);
+        Assert.NotNull(itemRows.Header);
+    }
+
+    [Fact]
+    public async Task Sale_goes_to_a_pdf_and_to_a_printer()
+    {
+        var frxPath = await DefaultTemplate("SALE");
+        var data = RequestData(DocumentReportFactory.CreateSampleData("SALE", 2));
+        var pdfPath = Path.Combine(folder, "sale.pdf");
+        var result = await sidecar.Call("fastreport.document.output", new { frxPath, documentType = "SALE", data, pdfPath });
+        Assert.Equal(1, result.GetProperty("pages").GetInt32());
+        var pdf = File.ReadAllText(pdfPath);
+        Assert.StartsWith("%PDF-", pdf);
+        Assert.Contains("/Count 1", pdf);
+
+        var before = Capture.Jobs();
+        await sidecar.Call("fastreport.document.output", new { frxPath, documentType = "SALE", data, printerName = "OfficePrinter" });
+        Assert.StartsWith("%!PS", System.Text.Encoding.ASCII.GetString(Assert.Single(Capture.WaitForNew(before, "OfficePrinter", 1))));
+    }
+
+    [Theory]
+    [InlineData("QUOTE")]
+    [InlineData("LAYBY")]
+    [InlineData("STOCK_ISSUE")]
+    public async Task Other_types_output(string type)
+    {
+        var pdfPath = Path.Combine(folder, type + ".pdf");
+        var data = RequestData(DocumentReportFactory.CreateSampleData(type, 2));
+        var result = await sidecar.Call("fastreport.document.output", new { frxPath = await DefaultTemplate(type), documentType = type, data, pdfPath });
+        Assert.Equal(1, result.GetProperty("pages").GetInt32());
+        Assert.True(new FileInfo(pdfPath).Length > 0);
+    }
+
+    [Fact]
+    public async Task Output_errors()
+    {
+        var frxPath = await DefaultTemplate("SALE");
+        var data = RequestData(DocumentReportFactory.CreateSampleData("SALE", 1));
+        var pdfPath = Path.Combine(folder, "error.pdf");
+        data.Remove("SaleTaxLine");
+        var missing = await sidecar.Error("fastreport.document.output", new { frxPath, documentType = "SALE", data, pdfPath });
+        Assert.Equal(20003, missing.ErrorCode);
+        Assert.Equal("Missing data source: SaleTaxLine", missing.Message);
+        Assert.Equal(20001, (await sidecar.Error("fastreport.document.output", new { frxPath, documentType = "SALE", data, pdfPath, printerName = "OfficePrinter" })).ErrorCode);
+        Assert.Equal(20001, (await sidecar.Error("fastreport.document.output", new { frxPath, documentType = "SALE", data })).ErrorCode);
+        Assert.Equal(20001, (await sidecar.Error("fastreport.document.output", new { frxPath = Path.Combine(folder, "none.frx"), documentType = "SALE", data, pdfPath })).ErrorCode);
+        Assert.Equal("Unsupported document type.", (await sidecar.Error("fastreport.document.output", new { frxPath, documentType = "INVOICE", data, pdfPath })).Message);
+        Assert.False(File.Exists(pdfPath));
+    }
+
+    [Fact]
+    public void Prepared_sale_page_carries_the_line_items_and_totals()
+    {
+        var data = DocumentReportFactory.CreateSampleData("SALE", 2);
+        data.Tables["SaleLineItem"]!.Rows[1]["productName"] = "GREEN TEA";
+        data.Tables["SaleLineItem"]!.Rows[1]["totalAmount"] = 1234.5m;
+        data.Tables["Sale"]!.Rows[0]["totalAmount"] = 1244.5m;
+        using var report = DocumentReportFactory.CreateDefault("SALE");
+        DocumentReportFactory.RegisterData(report, data);
+        Assert.True(report.Prepare());
+        using var page = report.PreparedPages.GetPage(0);
+        var texts = page.AllObjects.OfType<TextObject>().Select(text => (text.Name, text.Text)).ToList();
+        Assert.Contains(("Item0", "2"), texts);
+        Assert.Contains(("Item2", "GREEN TEA"), texts);
+        Assert.Contains(("Item6", "1234.50"), texts);
+        Assert.Contains(("TotalValue", "1244.50"), texts);
+        Assert.Contains(("Number", "26-200-000005"), texts);
+        Assert.Contains(("PageNumber", "Page 1 / 1"), texts);
+    }
+}
