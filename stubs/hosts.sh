@@ -18,7 +18,7 @@ mkdir -p /var/tmp/norradex-capture
 pgrep -x cupsd >/dev/null || cupsd
 for _ in $(seq 100); do lpstat -r >/dev/null 2>&1 && break; sleep 0.1; done
 for queue in LabelPrinter OfficePrinter; do
-    lpstat -p "$queue" >/dev/null 2>&1 || lpadmin -p "$queue" -E -v "capture:/$queue" -m raw 2>/dev/null
+    lpadmin -p "$queue" -E -v "capture:/$queue" -P "$here/cups/capture.ppd" 2>/dev/null
 done
 lpadmin -d LabelPrinter
 
