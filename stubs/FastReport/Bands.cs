@@ -9,9 +9,9 @@ namespace FastReport;
 
 public class BandBase : ReportComponentBase
 {
-    public BandBase() => Objects = new ReportComponentCollection(this);
+    public BandBase() => Objects = new FRCollection<ReportComponentBase>(this);
 
-    public ReportComponentCollection Objects { get; }
+    public FRCollection<ReportComponentBase> Objects { get; }
 
     public bool CanBreak { get; set; }
 

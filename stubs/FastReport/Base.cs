@@ -85,10 +85,6 @@ public class FRCollection<T>(Base owner) : Collection<T> where T : Base
     }
 }
 
-public class ReportComponentCollection(Base owner) : FRCollection<ReportComponentBase>(owner)
-{
-}
-
 [Flags]
 public enum BorderLines
 {
