@@ -10,7 +10,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 packages="mono-complete cups socat xvfb xdotool gcc"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update
-    apt-get install -y --no-install-recommends $packages
+    DEBIAN_FRONTEND=noninteractive apt-get install -y $packages
 fi
 
 install -m 0700 "$here/cups/capture" /usr/lib/cups/backend/capture
