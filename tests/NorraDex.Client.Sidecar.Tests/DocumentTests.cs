@@ -116,4 +116,32 @@ public sealed class DocumentTests : IDisposable
         Assert.Contains(("Number", "26-200-000005"), texts);
         Assert.Contains(("PageNumber", "Page 1 / 1"), texts);
     }
+
+    [Fact]
+    public void Older_layouts_get_the_legacy_sources_and_fields_they_declare()
+    {
+        using var report = new Report();
+        void Declare(string name, params string[] columns)
+        {
+            var table = new DataTable(name);
+            foreach (var column in columns) table.Columns.Add(column);
+            report.RegisterData(table, name);
+        }
+        Declare("Store", "tradingName", "phone");
+        Declare("Sale", "invoiceNumber", "userName");
+        Declare("SaleLine", "totalAmount");
+        Declare("Payment", "name");
+        var data = DocumentReportFactory.CreateSampleData("SALE", 2);
+        data.Tables["SalePayment"]!.Rows[0]["tenderedAmount"] = DBNull.Value;
+        DocumentReportFactory.RegisterData(report, data);
+
+        Assert.Equal(("Sample Store", "+27 11 000 0000"), ((string)data.Tables["Store"]!.Rows[0]["tradingName"], (string)data.Tables["Store"]!.Rows[0]["phone"]));
+        Assert.Equal(("26-200-000005", "Sample user"), ((string)data.Tables["Sale"]!.Rows[0]["invoiceNumber"], (string)data.Tables["Sale"]!.Rows[0]["userName"]));
+        Assert.Equal([(1, 10m), (2, 8m)], data.Tables["SaleLine"]!.Rows.Cast<DataRow>().Select(row => ((int)row["sequence"], (decimal)row["totalAmount"])));
+        var payment = data.Tables["Payment"]!.Rows[0];
+        Assert.Equal(("Cash", 1, 18m), ((string)payment["name"], (int)payment["sequence"], (decimal)payment["tenderedAmount"]));
+        Assert.False(data.Tables.Contains("Tax"));
+        Assert.False(data.Tables["Customer"]!.Columns.Contains("phone"));
+        Assert.Same(data.Tables["SaleLine"], ((TableDataSource)report.GetDataSource("SaleLine")!).Table);
+    }
 }

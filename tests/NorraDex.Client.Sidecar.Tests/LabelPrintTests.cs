@@ -103,6 +103,20 @@ public sealed class LabelPrintTests : IDisposable
     }
 
     [Fact]
+    public void Product_rows_keep_the_price_book_columns_that_the_template_binds()
+    {
+        using var report = Label();
+        var template = (FastReport.Data.TableDataSource)report.GetDataSource("Product")!;
+        template.Columns.Add(new FastReport.Data.Column { Name = "pb_9_price", DataType = typeof(decimal) });
+        var product = new ProductPayload { Name = "Cola", PriceBookPrices = new() { [9] = 1.25m, [4] = 2m } };
+        FastReportService.RegisterProductDataSource(report, FastReportService.ExpandLabelItems([new(product, 2), new(product, 0)]), [4]);
+        Assert.Equal(2, template.Table!.Rows.Count);
+        Assert.Equal((2m, 1.25m), ((decimal)template.Table.Rows[0]["pb_4_price"], (decimal)template.Table.Rows[0]["pb_9_price"]));
+        Assert.Equal(typeof(decimal?), template.Columns.FindByName("pb_9_price")!.DataType);
+        Assert.True(template.Enabled);
+    }
+
+    [Fact]
     public void Planner_splits_large_quantities_into_printer_copies_in_input_order()
     {
         LabelPrintItem small = new(Cola, 3), large = new(Cola, 45), other = new(Cola, 2);

@@ -33,7 +33,8 @@ public sealed class SerialDeviceTests : IDisposable
         await sidecar.Call("customerDisplay.show", new { comPort = Port, baudRate = 9600, lamp = -2, line1 = "Hi", line2 = "" });
         Assert.Equal([0x0C, 0x1B, 0x73, 0, 0x01, 0x1B, 0x51, 0x41, .."Hi"u8, 0x0D], peer.Take(11));
 
-        await sidecar.Call("customerDisplay.clear", new { comPort = Port, baudRate = 9600 });
+        // Another baud rate reopens the port.
+        await sidecar.Call("customerDisplay.clear", new { comPort = Port, baudRate = 19200 });
         Assert.Equal([0x0C, 0x1B, 0x73, 0, 0x01], peer.Take(5));
     }
 
