@@ -33,16 +33,14 @@ public class ReportSettings
 
 public class PreparedPages
 {
-    private Report report;
+    private readonly Report report;
     private List<XElement> pages = [];
+
+    internal PreparedPages(Report owner) => report = owner;
 
     public int Count => pages.Count;
 
-    internal void Set(Report owner, List<XElement> prepared)
-    {
-        report = owner;
-        pages = prepared;
-    }
+    internal void Set(List<XElement> prepared) => pages = prepared;
 
     /// <summary>A new copy of the page each time; the caller disposes it.</summary>
     public ReportPage GetPage(int index)

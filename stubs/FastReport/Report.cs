@@ -77,7 +77,11 @@ public class Report : Base
 {
     private static readonly Regex ColumnExpression = new(@"^([A-Za-z_][A-Za-z0-9_]*)\.([A-Za-z_][A-Za-z0-9_]*)$");
 
-    public Report() => Pages = new FRCollection<PageBase>(this);
+    public Report()
+    {
+        Pages = new FRCollection<PageBase>(this);
+        PreparedPages = new PreparedPages(this);
+    }
 
     public FRCollection<PageBase> Pages { get; }
 
@@ -102,7 +106,7 @@ public class Report : Base
     public new bool IsDesigning { get; private set; }
 
     [Browsable(false)]
-    public PreparedPages PreparedPages { get; } = new();
+    public PreparedPages PreparedPages { get; }
 
     [Browsable(false)]
     public GraphicCache GraphicCache { get; } = new();
@@ -174,7 +178,7 @@ public class Report : Base
         SetOperation(ReportOperation.Running);
         try
         {
-            PreparedPages.Set(this, new ReportEngine(this).Run());
+            PreparedPages.Set(new ReportEngine(this).Run());
         }
         finally
         {

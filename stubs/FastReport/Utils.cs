@@ -132,6 +132,13 @@ internal static class ReportSerializer
     private static readonly Dictionary<string, Type> SubObjectTypes = Engine.GetTypes()
         .Where(type => type.IsPublic && !type.IsAbstract && IsSubObject(type)).ToDictionary(type => type.Name);
 
+    /// <summary>The elements of a template's dictionary: its data sources and their columns.</summary>
+    private static readonly Dictionary<string, Type> DictionaryTypes = new()
+    {
+        [nameof(TableDataSource)] = typeof(TableDataSource),
+        [nameof(Column)] = typeof(Column)
+    };
+
     /// <summary>A part such as Border or NumberFormat: an engine class that is no report object.</summary>
     internal static bool IsSubObject(Type type) =>
         type.Assembly == Engine && type.IsClass && !typeof(Base).IsAssignableFrom(type) &&
@@ -229,8 +236,8 @@ internal static class ReportSerializer
 
     internal static object ReadObject(XElement element, Report report)
     {
-        var type = Engine.GetTypes().FirstOrDefault(t => t.Name == element.Name.LocalName && !t.IsAbstract)
-            ?? throw new InvalidDataException("Unknown dictionary element: " + element.Name.LocalName);
+        if (!DictionaryTypes.TryGetValue(element.Name.LocalName, out var type))
+            throw new InvalidDataException("Unknown dictionary element: " + element.Name.LocalName);
         var obj = Activator.CreateInstance(type);
         ReadProperties(obj, element, report);
         return obj;
