@@ -9,7 +9,7 @@ set -euo pipefail
 trap 'echo "hosts.sh: line $LINENO failed" >&2' ERR
 here=$(cd "$(dirname "$0")" && pwd)
 
-packages="mono-complete cups socat xvfb xdotool gcc"
+packages="mono-complete cups ghostscript socat xvfb xdotool gcc"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y $packages

@@ -205,8 +205,10 @@ public class Report : Base
         };
         document.PrintPage += (_, e) =>
         {
-            e.Graphics.PageUnit = GraphicsUnit.Pixel;
-            page.Print(new FRPaintEventArgs(e.Graphics, e.Graphics.DpiX / 96f, e.Graphics.DpiY / 96f, GraphicCache));
+            // Points, the unit of Mono's PostScript page: in any other unit it places text apart from
+            // the shapes, outside the clip of the text's own rectangle.
+            e.Graphics.PageUnit = GraphicsUnit.Point;
+            page.Print(new FRPaintEventArgs(e.Graphics, 72f / 96f, 72f / 96f, GraphicCache));
             page.Dispose();
             e.HasMorePages = ++index < PreparedPages.Count;
         };

@@ -20,4 +20,18 @@ internal static class Capture
             Thread.Sleep(200);
         }
     }
+
+    /// <summary>The text that ghostscript finds on a printed job's pages.</summary>
+    public static string PageText(string job)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("gs", $"-q -dNOPAUSE -dBATCH -dSAFER -sDEVICE=txtwrite -sOutputFile=- \"{job}\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+        };
+        using var process = System.Diagnostics.Process.Start(start)!;
+        var text = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return text;
+    }
 }

@@ -64,7 +64,11 @@ public sealed class DocumentTests : IDisposable
 
         var before = Capture.Jobs();
         await sidecar.Call("fastreport.document.output", new { frxPath, documentType = "SALE", data, printerName = "OfficePrinter" });
-        Assert.StartsWith("%!PS", System.Text.Encoding.ASCII.GetString(Assert.Single(Capture.WaitForNew(before, "OfficePrinter", 1))));
+        var job = Path.Combine(folder, "sale.ps");
+        File.WriteAllBytes(job, Assert.Single(Capture.WaitForNew(before, "OfficePrinter", 1)));
+        var text = Capture.PageText(job);
+        Assert.Contains("26-200-000005", text);
+        Assert.Contains("COKE 330 ML", text);
     }
 
     [Theory]
