@@ -150,15 +150,33 @@ public class Report : Base
 
     public Base FindObject(string name) => AllObjects.FirstOrDefault(obj => obj.Name == name);
 
-    /// <summary>Resolves [Row#], [Page#], [TotalPages#] and Table.column; nothing richer.</summary>
+    /// <summary>Resolves [Row#], [Page#], [TotalPages#], Table.column and the forms of Expression.</summary>
     public object Calc(string expression) =>
         TryCalc(expression, out var value)
             ? value
-            : throw new NotSupportedException("This report engine resolves only Table.column and system variables: " + expression);
+            : throw new NotSupportedException("This report engine resolves only columns, system variables and its template expressions: " + expression);
 
     internal bool TryCalc(string expression, out object value)
     {
-        var text = expression.Trim();
+        if (TryGetVariable(expression, false, out value)) return true;
+        try
+        {
+            value = Expression.Evaluate(this, expression);
+            return true;
+        }
+        catch (NotSupportedException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// A system variable or Table.column. Inside an expression (nullAsDefault) a null column value
+    /// stands for its type's default, so that a missing date equals DateTime.MinValue.
+    /// </summary>
+    internal bool TryGetVariable(string name, bool nullAsDefault, out object value)
+    {
+        var text = name.Trim();
         value = text switch
         {
             "Row#" => RowNo,
@@ -168,8 +186,11 @@ public class Report : Base
         };
         if (value is not null) return true;
         var match = ColumnExpression.Match(text);
-        return match.Success && GetDataSource(match.Groups[1].Value) is { } source &&
-            source.TryGetValue(match.Groups[2].Value, out value);
+        if (!match.Success || GetDataSource(match.Groups[1].Value) is not { } source ||
+            !source.TryGetValue(match.Groups[2].Value, out value)) return false;
+        if (value is null && nullAsDefault && source.Columns.FindByName(match.Groups[2].Value)?.DataType is { } type)
+            value = type == typeof(string) ? "" : type.IsValueType ? Activator.CreateInstance(type) : null;
+        return true;
     }
 
     public bool Prepare()

@@ -101,24 +101,76 @@ public sealed class DocumentTests : IDisposable
         Assert.False(File.Exists(pdfPath));
     }
 
-    [Fact]
-    public void Prepared_sale_page_carries_the_line_items_and_totals()
+    /// <summary>The named texts of a default template's first prepared page, on the sample data as changed.</summary>
+    private static List<(string, string)> PreparedTexts(string type, string layout, Action<DataSet> change)
     {
-        var data = DocumentReportFactory.CreateSampleData("SALE", 2);
-        data.Tables["SaleLineItem"]!.Rows[1]["productName"] = "GREEN TEA";
-        data.Tables["SaleLineItem"]!.Rows[1]["totalAmount"] = 1234.5m;
-        data.Tables["Sale"]!.Rows[0]["totalAmount"] = 1244.5m;
-        using var report = DocumentReportFactory.CreateDefault("SALE");
+        var data = DocumentReportFactory.CreateSampleData(type, 2);
+        change(data);
+        using var report = DocumentReportFactory.CreateDefault(type, layout);
         DocumentReportFactory.RegisterData(report, data);
         Assert.True(report.Prepare());
         using var page = report.PreparedPages.GetPage(0);
-        var texts = page.AllObjects.OfType<TextObject>().Select(text => (text.Name, text.Text)).ToList();
+        return page.AllObjects.OfType<TextObject>().Select(text => (text.Name, text.Text)).ToList();
+    }
+
+    [Fact]
+    public void Prepared_sale_page_carries_the_line_items_and_totals()
+    {
+        var texts = PreparedTexts("SALE", "A4", data =>
+        {
+            data.Tables["SaleLineItem"]!.Rows[1]["productName"] = "GREEN TEA";
+            data.Tables["SaleLineItem"]!.Rows[1]["totalAmount"] = 1234.5m;
+            data.Tables["Sale"]!.Rows[0]["totalAmount"] = 1244.5m;
+        });
         Assert.Contains(("Item0", "2"), texts);
         Assert.Contains(("Item2", "GREEN TEA"), texts);
         Assert.Contains(("Item6", "1234.50"), texts);
         Assert.Contains(("TotalValue", "1244.50"), texts);
         Assert.Contains(("Number", "26-200-000005"), texts);
         Assert.Contains(("PageNumber", "Page 1 / 1"), texts);
+    }
+
+    [Fact]
+    public void Prepared_pages_evaluate_the_template_expressions_each_way()
+    {
+        foreach (var (saleType, reprintNumber, title, reprint) in new[] { ("SALE", 0, "INVOICE", ""), ("RETURN", 2, "RETURN", "REPRINT #2"), ("EXCHANGE", 0, "EXCHANGE", "") })
+        {
+            var texts = PreparedTexts("SALE", "A4", data =>
+            {
+                data.Tables["Sale"]!.Rows[0]["saleType"] = saleType;
+                data.Tables["Sale"]!.Rows[0]["saleDate"] = new DateTime(2026, 12, 1, 15, 30, 0);
+                data.Tables["PrintSummary"]!.Rows[0]["reprintNumber"] = reprintNumber;
+                data.Tables["SalePayment"]!.Rows[0]["amount"] = 75m;
+            });
+            Assert.Contains(("Title", title), texts);
+            Assert.Contains(("Reprint", reprint), texts);
+            Assert.Contains(("Date", "2026/12/01"), texts);
+            Assert.Contains(("PaymentDetail", "Cash:  75.00"), texts);
+        }
+
+        foreach (var (scene, isReprint, status, dueDate, title, reprint, terms, due) in new[]
+        {
+            ("PAYMENT", true, "COMPLETED", (object)DBNull.Value, "LAYBY RECEIPT", "REPRINT", "FULLY PAID", "Due: "),
+            ("CREATE", false, "CANCELLED", new DateTime(2026, 12, 9), "LAYBY AGREEMENT", "", "LAYBY CANCELLED", "Due: 2026/12/09"),
+            ("", false, "ACTIVE", new DateTime(2026, 12, 9), "LAYBY STATEMENT", "", "Goods released once fully paid.", "Due: 2026/12/09"),
+        })
+        {
+            var texts = PreparedTexts("LAYBY", "A4", data =>
+            {
+                data.Tables["PrintSummary"]!.Rows[0]["scene"] = scene;
+                data.Tables["PrintSummary"]!.Rows[0]["isReprint"] = isReprint;
+                data.Tables["Layby"]!.Rows[0]["status"] = status;
+                data.Tables["Layby"]!.Rows[0]["dueDate"] = dueDate;
+            });
+            Assert.Contains(("Title", title), texts);
+            Assert.Contains(("Reprint", reprint), texts);
+            Assert.Contains(("Terms", terms), texts);
+            Assert.Contains(("DueDate", due), texts);
+        }
+
+        var thermal = PreparedTexts("LAYBY", "THERMAL_80", data => data.Tables["LaybyPayment"]!.Rows[1]["surchargeAmount"] = 2.5m);
+        Assert.Contains(("PaymentFee", ""), thermal);
+        Assert.Contains(("PaymentFee", "Fee: 2.50"), thermal);
     }
 
     [Fact]
