@@ -30,7 +30,15 @@ internal static class FastReportService
             initial.Save(frxPath);
         }
         var report = new FastReport.Report();
-        report.Load(frxPath);
+        try
+        {
+            report.Load(frxPath);
+        }
+        catch
+        {
+            report.Dispose();
+            throw;
+        }
         if (!string.IsNullOrWhiteSpace(printerName)) report.PrintSettings.Printer = printerName;
         ZxingBarcodeRuntime.Attach(report);
 

@@ -340,9 +340,10 @@ internal static class RawLabelCompiler
             index += 3;
             if (command is "FD" or "FX")
             {
-                // Field data runs to the first ^FS, so it cannot itself contain ^FS. ^FX comments
-                // are skipped and never copied to the output.
-                var fs = commands.IndexOf("^FS", index, StringComparison.Ordinal);
+                // Field data runs to the first ^FS, so it cannot itself contain ^FS. An ^FX comment
+                // runs to the next command and is skipped, with a ^FS that closes it, and never
+                // copied to the output.
+                var fs = command == "FD" ? commands.IndexOf("^FS", index, StringComparison.Ordinal) : commands.IndexOfAny(['^', '~'], index);
                 if (fs < 0) throw new ArgumentException("ZPL FD/FX requires ^FS.");
                 var data = commands[index..fs];
                 if (command == "FD")
@@ -354,7 +355,7 @@ internal static class RawLabelCompiler
                     output.Append("^FD").Append(state.Expand(data, "ZPL", true, barcode)).Append("^FS");
                     barcode = false;
                 }
-                index = fs + 3;
+                index = command == "FD" || string.CompareOrdinal(commands, fs, "^FS", 0, 3) == 0 ? fs + 3 : fs;
                 continue;
             }
             var next = commands.IndexOfAny(['^', '~'], index);

@@ -154,8 +154,13 @@ public sealed class ZxingBarcodeObject : ReportComponentBase
     private string ExpressionBody()
     {
         var value = Expression.Trim();
-        // Strips one outer pair of brackets so Report.Calc gets the bare expression, for example
-        // "[Product.barcodeOrSku]" becomes "Product.barcodeOrSku".
+        // Strips one outer pair of brackets, when they enclose the whole expression, so Report.Calc
+        // gets the bare expression, for example "[Product.barcodeOrSku]" becomes
+        // "Product.barcodeOrSku"; "[A.b] + [C.d]" is handed on whole.
+        var depth = 0;
+        for (var i = 0; i < value.Length - 1; i++)
+            if (value[i] == '[') depth++;
+            else if (value[i] == ']' && --depth == 0) return value;
         return value.StartsWith('[') && value.EndsWith(']') ? value[1..^1] : value;
     }
 

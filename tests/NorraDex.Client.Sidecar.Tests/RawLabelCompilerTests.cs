@@ -74,6 +74,13 @@ public sealed class RawLabelCompilerTests
     }
 
     [Fact]
+    public void Zpl_comments_run_to_the_next_command_and_are_not_printed()
+    {
+        Assert.Equal("^XA^FO20,20^FDCola^FS^PQ1^XZ\r\n", Compile("ZPL", "^XA^FX price label\n^FO20,20^FD{{Product.name}}^FS^PQ{{Print.copies}}^XZ", Item()));
+        Assert.Equal("^XA^PQ1^XZ\r\n", Compile("ZPL", "^XA^FX closed^FS^PQ{{Print.copies}}^XZ", Item()));
+    }
+
+    [Fact]
     public void Prices_print_with_two_places_rounded_away_from_zero()
     {
         const string commands = "TEXT 1,1,\"3\",0,1,1,\"{{Product.price}}|{{Product.pb_7_price}}|{{Product.taxRate}}\"\nPRINT 1,{{Print.copies}}";
