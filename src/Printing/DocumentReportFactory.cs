@@ -275,7 +275,7 @@ internal static class DocumentReportFactory
         for (int index = 0; index < itemFields.Length; index++)
         {
             bool alignLeft = itemFields[index] is "productBarcode" or "productName";
-            ReportComponentBase itemHeading = (ReportComponentBase)Text(items.Header, "Heading" + index, headers[index], left, 0, columns[index], 9, 9, true, alignLeft ? HorzAlign.Left : HorzAlign.Center);
+            ReportComponentBase itemHeading = Text(items.Header, "Heading" + index, headers[index], left, 0, columns[index], 9, 9, true, alignLeft ? HorzAlign.Left : HorzAlign.Center);
             itemHeading.Border.Lines = BorderLines.Top | BorderLines.Bottom;
             itemHeading.Border.Color = RuleColor;
             itemHeading.FillColor = HeaderColor;
@@ -367,13 +367,13 @@ internal static class DocumentReportFactory
             textObject.Width = 44 * Mm;
         }
         // Heading widths are in millimetres; Text multiplies them by Mm.
-        ReportComponentBase heading = (ReportComponentBase)Text(items.Header, "ProductImageHeading", "Image", 10, 0, 24, 9, 9, true, HorzAlign.Center);
+        ReportComponentBase heading = Text(items.Header, "ProductImageHeading", "Image", 10, 0, 24, 9, 9, true, HorzAlign.Center);
         heading.Border.Lines = BorderLines.Top | BorderLines.Bottom;
         heading.Border.Color = RuleColor;
         heading.FillColor = HeaderColor;
         // The empty text cell only draws the bottom rule and background behind the picture,
         // growing with the row.
-        ReportComponentBase imageCell = (ReportComponentBase)Text(items, "ProductImageCell", "", 10, 0, 24, 24, 10);
+        ReportComponentBase imageCell = Text(items, "ProductImageCell", "", 10, 0, 24, 24, 10);
         imageCell.Border.Lines = BorderLines.Bottom;
         imageCell.Border.Color = RuleColor;
         imageCell.GrowToBottom = true;
@@ -398,7 +398,7 @@ internal static class DocumentReportFactory
     private static void Rule(BandBase band, string name, float x, float y, float width)
     {
         // A rule is an empty 0.5mm text object whose top border draws the line.
-        ReportComponentBase line = (ReportComponentBase)Text(band, name, "", x, y, width, 0.5f);
+        ReportComponentBase line = Text(band, name, "", x, y, width, 0.5f);
         line.Border.Lines = BorderLines.Top;
         line.Border.Color = RuleColor;
     }

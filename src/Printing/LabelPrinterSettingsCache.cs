@@ -27,8 +27,8 @@ internal sealed class LabelPrinterSettingsCache(
         // millimetres to hundredths of an inch: 50 mm becomes 197.
         matched ??= Find(0) ?? new PaperSize
         {
-            Width = (int)Math.Round((double)(width / 25.4f * 100)),
-            Height = (int)Math.Round((double)(height / 25.4f * 100))
+            Width = (int)Math.Round(width / 25.4f * 100),
+            Height = (int)Math.Round(height / 25.4f * 100)
         };
         matchedSizes.Add(key, matched);
         return matched;

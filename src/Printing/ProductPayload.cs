@@ -149,7 +149,6 @@ internal sealed class ProductPayload
 
     private static void AddColumn(DataTable table, string name, Type type, bool allowNull)
     {
-        var column = new DataColumn(name, type) { AllowDBNull = allowNull };
-        table.Columns.Add(column);
+        table.Columns.Add(new DataColumn(name, type) { AllowDBNull = allowNull });
     }
 }

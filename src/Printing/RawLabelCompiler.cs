@@ -156,7 +156,7 @@ internal static class RawLabelCompiler
                 }
                 // With no row (Validate), every product field becomes "1". That way the
                 // linear-barcode printable-ASCII check still passes during validation.
-                var value = row is null ? "1" : RawLabelCompiler.FormatValue(token[8..], rawValue);
+                var value = row is null ? "1" : FormatValue(token[8..], rawValue);
                 // Checked after formatting, so a stored value cannot inject line breaks that would
                 // start a new printer command.
                 if (value.Any(char.IsControl)) throw new ArgumentException(token + " contains control characters.");
@@ -178,10 +178,9 @@ internal static class RawLabelCompiler
         if ((field is "price" or "promotionPriceOrPrice" or "taxIncludedPrice" or "promotionPrice" or "promotionTaxIncludedPrice" or "cost" ||
             Regex.IsMatch(field, @"^pb_[1-9][0-9]*_price$")) && value is decimal)
         {
-            var money = (decimal)value;
             // Prices are rounded half away from zero to two places. 2.345 becomes "2.35", -2.345
             // becomes "-2.35", and 7 becomes "7.00".
-            return decimal.Round(money, 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture);
+            return decimal.Round((decimal)value, 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture);
         }
         return Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
     }

@@ -31,10 +31,9 @@ internal sealed class SerialPortsService
     [JsonRpcMethod("system.serial-ports.list")]
     public SerialPortsListResult List()
     {
-        string[] raw = SerialPort.GetPortNames();
         // Blank names are dropped and case-insensitive duplicates collapsed before sorting; ties
         // on the number fall back to a name order, so the result is stable.
-        List<SerialPortEntry> ports = raw
+        List<SerialPortEntry> ports = SerialPort.GetPortNames()
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(ExtractPortNumber)

@@ -30,8 +30,7 @@ internal sealed class SystemPrintersService
         string? defaultName = null;
         try
         {
-            var ps = new PrinterSettings();
-            defaultName = ps.PrinterName;
+            defaultName = new PrinterSettings().PrinterName;
         }
         catch
         {
