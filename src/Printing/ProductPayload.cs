@@ -107,39 +107,39 @@ internal sealed class ProductPayload
         foreach (var id in priceBookIds)
             AddColumn(table, PriceBookColumnName(id), typeof(decimal), allowNull: true);
 
-        foreach (var r in rows)
+        foreach (var product in rows)
         {
             var row = table.NewRow();
             // Null references and empty nullable values are stored as DBNull, which these columns
             // accept.
-            row["sku"] = (object?)r.Sku ?? DBNull.Value;
-            row["barcode"] = (object?)r.Barcode ?? DBNull.Value;
-            row["barcodeOrSku"] = (object?)r.BarcodeOrSku ?? DBNull.Value;
-            row["name"] = r.Name;
-            row["note"] = (object?)r.Note ?? DBNull.Value;
-            row["unitName"] = (object?)r.UnitName ?? DBNull.Value;
-            row["price"] = r.Price;
-            row["promotionPriceOrPrice"] = r.PromotionPriceOrPrice;
-            row["hasPromotion"] = r.HasPromotion;
-            row["promotionName"] = r.PromotionName;
-            row["promotionPrice"] = r.PromotionPrice ?? (object)DBNull.Value;
+            row["sku"] = (object?)product.Sku ?? DBNull.Value;
+            row["barcode"] = (object?)product.Barcode ?? DBNull.Value;
+            row["barcodeOrSku"] = (object?)product.BarcodeOrSku ?? DBNull.Value;
+            row["name"] = product.Name;
+            row["note"] = (object?)product.Note ?? DBNull.Value;
+            row["unitName"] = (object?)product.UnitName ?? DBNull.Value;
+            row["price"] = product.Price;
+            row["promotionPriceOrPrice"] = product.PromotionPriceOrPrice;
+            row["hasPromotion"] = product.HasPromotion;
+            row["promotionName"] = product.PromotionName;
+            row["promotionPrice"] = product.PromotionPrice ?? (object)DBNull.Value;
             row["promotionTaxIncludedPrice"] =
-                r.PromotionTaxIncludedPrice ?? (object)DBNull.Value;
-            row["promotionPriceText"] = r.PromotionPriceText;
-            row["promotionConditionText"] = r.PromotionConditionText;
-            row["promotionPeriodText"] = r.PromotionPeriodText;
-            row["allowPromotion"] = r.AllowPromotion;
-            row["cost"] = r.Cost ?? (object)DBNull.Value;
-            row["trackInventory"] = r.TrackInventory;
-            row["taxRate"] = r.TaxRate ?? (object)DBNull.Value;
-            row["active"] = r.Active;
-            row["taxIncludedPrice"] = r.TaxIncludedPrice;
-            row["isAvailableForSale"] = r.IsAvailableForSale;
+                product.PromotionTaxIncludedPrice ?? (object)DBNull.Value;
+            row["promotionPriceText"] = product.PromotionPriceText;
+            row["promotionConditionText"] = product.PromotionConditionText;
+            row["promotionPeriodText"] = product.PromotionPeriodText;
+            row["allowPromotion"] = product.AllowPromotion;
+            row["cost"] = product.Cost ?? (object)DBNull.Value;
+            row["trackInventory"] = product.TrackInventory;
+            row["taxRate"] = product.TaxRate ?? (object)DBNull.Value;
+            row["active"] = product.Active;
+            row["taxIncludedPrice"] = product.TaxIncludedPrice;
+            row["isAvailableForSale"] = product.IsAvailableForSale;
             foreach (var id in priceBookIds)
             {
                 // A price book missing from the dictionary and one stored as null both give
                 // DBNull. Dictionary entries for ids not in priceBookIds are ignored.
-                r.PriceBookPrices.TryGetValue(id, out var price);
+                product.PriceBookPrices.TryGetValue(id, out var price);
                 row[PriceBookColumnName(id)] = (object?)price ?? DBNull.Value;
             }
             table.Rows.Add(row);

@@ -37,7 +37,7 @@ internal static class RawLabelCompiler
         // EnumerateObject returns duplicate keys separately, so the Distinct count rejects a
         // repeated property. It also rejects any extra property.
         if (properties.Length != 3 || properties.Select(p => p.Name).Distinct().Count() != 3 ||
-            !root.TryGetProperty("schemaVersion", out var v) || !v.TryGetInt32(out var schema) || schema != 1 ||
+            !root.TryGetProperty("schemaVersion", out var version) || !version.TryGetInt32(out var schema) || schema != 1 ||
             !root.TryGetProperty("commandLanguage", out var lang) || lang.ValueKind != JsonValueKind.String ||
             !root.TryGetProperty("commands", out var commands) || commands.ValueKind != JsonValueKind.String)
             throw new ArgumentException("RAW template requires schemaVersion: 1, commandLanguage and commands.");
@@ -246,14 +246,14 @@ internal static class RawLabelCompiler
                 if (matches.Count == 0 || matches[^1].Index + matches[^1].Length != line.Length)
                     throw new ArgumentException("TSPL text/barcode data must be a final quoted string.");
                 var last = matches[^1];
-                var of = line[..last.Index];
-                RejectPlaceholders(of);
+                var prefix = line[..last.Index];
+                RejectPlaceholders(prefix);
                 // The parameter part must hold balanced quotes. Otherwise the final match could
                 // start inside an earlier quoted argument.
-                if (of.Count(c => c == '"') % 2 != 0) throw new ArgumentException("Unbalanced TSPL quotes.");
+                if (prefix.Count(c => c == '"') % 2 != 0) throw new ArgumentException("Unbalanced TSPL quotes.");
                 // Only BARCODE gets the printable-ASCII check; QRCODE, TEXT and BLOCK accept any
                 // encodable text.
-                line = of + "\"" + state.Expand(last.Value[1..^1], "TSPL", true, command == "BARCODE") + "\"";
+                line = prefix + "\"" + state.Expand(last.Value[1..^1], "TSPL", true, command == "BARCODE") + "\"";
             }
             else
             {

@@ -382,14 +382,14 @@ public sealed class ZxingBarcodeObject : ReportComponentBase
             }
 
             // Rotate the already-snapped raster exactly once to preserve its module map.
-            var rotated = Rotation switch
+            var rotateFlip = Rotation switch
             {
                 ZxingRotation.Rotate90 => RotateFlipType.Rotate90FlipNone,
                 ZxingRotation.Rotate180 => RotateFlipType.Rotate180FlipNone,
                 ZxingRotation.Rotate270 => RotateFlipType.Rotate270FlipNone,
                 _ => RotateFlipType.RotateNoneFlipNone
             };
-            bitmap.RotateFlip(rotated);
+            bitmap.RotateFlip(rotateFlip);
             // After rotation the bitmap's axes match the original object again, so the metadata is
             // reset to the unswapped DPI.
             bitmap.SetResolution(dpi.X, dpi.Y);
