@@ -11,7 +11,6 @@ namespace NorraDex.Client.Sidecar.Services;
 ///
 /// 已知限制：
 /// - GetPortNames 不会返回 Win11 上的 "USB Serial Device (COM9)" 之类 friendly name，只给端口名。
-///   本期只给端口名列表。
 /// - GetPortNames 返回的顺序不是按端口号来的，"COM10" 可能排在 "COM2" 前面，前端容易看晕。
 ///   这里做个简单的“按数字后缀升序”排序，让 UI 上显示的顺序和 Windows 设备管理器一致。
 /// </summary>
